@@ -18,9 +18,9 @@ namespace GeradorCIOTBridge
                     SecurityProtocolType.Tls |
                     SecurityProtocolType.Tls11 |
                     SecurityProtocolType.Tls12;
-                // The unnamed protocol value is added in its own try. If the runtime rejects it,
-                // the three protocols set above remain in force.
-                try { ServicePointManager.SecurityProtocol |= (SecurityProtocolType)12288; } catch { }
+                // TLS 1.3 is added in its own try. If the runtime rejects it, the three protocols
+                // set above remain in force.
+                try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls13; } catch { }
 
                 // Diagnostico-modo: DIAG -> mostra build, framework, store e sai
                 if (args.Length >= 1 && string.Equals(args[0], "DIAG", StringComparison.OrdinalIgnoreCase))
