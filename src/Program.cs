@@ -112,10 +112,9 @@ namespace GeradorCIOTBridge
                     return 3;
                 }
 
-                Type t = svc.GetType();
                 // The exact signature is looked up so that an overload with other parameters is
                 // never picked.
-                MethodInfo m = t.GetMethod("GerarCIOT", new Type[] { typeof(string) });
+                MethodInfo m = svc.GetType().GetMethod("GerarCIOT", new Type[] { typeof(string) });
                 if (m == null)
                 {
                     Console.Error.WriteLine("Metodo GerarCIOT(string) nao encontrado na DLL.");
@@ -125,10 +124,8 @@ namespace GeradorCIOTBridge
                 string resultado;
                 try
                 {
-                    object ret = m.Invoke(svc, new object[] { cpfCnpj });
-                    // A non-string return becomes null and is reported below as empty, exit code
-                    // 5.
-                    resultado = ret as string;
+                    // A non-string return becomes null and is reported below as empty, exit code 5.
+                    resultado = m.Invoke(svc, new object[] { cpfCnpj }) as string;
                 }
                 catch (TargetInvocationException tiEx)
                 {
